@@ -33,8 +33,8 @@ public class LoadingScreen : MonoBehaviour
 
         Tween.Stop(canvasGroup);
 
-        // Value(0.5f, 0) starts at 0.5 with a 0 end; check the Tween API before changing these
-        // arguments.
+        // Value(0.5f, 0) runs for 0.5 s with no delay, from 0 to 1; check the Tween API before
+        // changing these arguments.
         Tween.Value(0.5f, 0)
             .OnUpdate(f => { canvasGroup.alpha = f; })
              .Target(canvasGroup)

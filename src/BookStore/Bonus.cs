@@ -81,10 +81,12 @@ namespace BookStore
 
 		public void UseBonus(Action<bool> onComplete)
 		{
-			// Reports failure to a second caller, but the request is still sent after this.
-			if (Busy && onComplete != null)
+			// A call while a claim is in flight reports failure and sends nothing.
+			if (Busy)
 			{
-				onComplete(false);
+				if (onComplete != null)
+					onComplete(false);
+				return;
 			}
 			NDebug.Log ("UseBonus");
 			Busy = true;

@@ -1,7 +1,6 @@
 using System;
 using UnityEngine;
 using I2.Loc;
-using Tween;
 using BookStore.Structure;
 
 namespace BookStore
@@ -45,7 +44,7 @@ namespace BookStore
 
 		public  int Coins {
 			get {
-				return 0;
+				return prefs.Get<int>("coins", 0);
 			}
 			set {
 				// Negative amounts are stored as 0.

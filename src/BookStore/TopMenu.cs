@@ -1,5 +1,4 @@
 using UnityEngine;
-using Tween;
 using System;
 
 namespace BookStore

@@ -386,10 +386,10 @@ namespace BookStore
         }
 
         // Отправлет информацию об определенном событии
-        public void SetEvent(string eventName, string bookKey = null, string collectionKey = null, string purchasableKey = null, Hashtable eventParams = null)
+        public void SetEvent(string eventName, string bookKey = null, string collectionKey = null, string purchasableKey = null, Hashtable additionalData = null)
         {
 
-            NDebug.Log(eventName + ": " + (eventParams != null ? JSON.JsonEncode(eventParams) : String.Empty));
+            NDebug.Log(eventName + ": " + (additionalData != null ? JSON.JsonEncode(additionalData) : String.Empty));
             Hashtable ht = new Hashtable();
             ht.Add("event", eventName);
             ht.Add("timestamp", UnixTimeNow());
@@ -398,7 +398,7 @@ namespace BookStore
             if (!String.IsNullOrEmpty(collectionKey)) ht.Add("collection", collectionKey);
             if (!String.IsNullOrEmpty(purchasableKey)) ht.Add("purchasable", purchasableKey);
             Dictionary<string, object> jsonToSend = ht.ToDictionary();
-            if (eventParams != null) ht.Add("params", eventParams);
+            if (additionalData != null) ht.Add("params", additionalData);
 
             // A fresh GUID key keeps events with equal name and timestamp from overwriting each
             // other.

@@ -1,0 +1,45 @@
+using System;
+using UnityEngine;
+
+namespace BookStore.M5A
+{
+	/// <summary>
+	/// Asks a multiplication that a young child cannot answer, and reports whether the answer was
+	/// right; a close reports false.
+	/// </summary>
+	public class ParentGateWindow : WindowBase
+	{
+		static readonly System.Random random = new System.Random();
+		int rightAnswer;
+		Action<bool> onComplete;
+
+		public void Show(Action<bool> onComplete)
+		{
+			int a = random.Next(3, 10);
+			int b = random.Next(3, 10);
+			rightAnswer = a * b;
+			this.onComplete = onComplete;
+			Show();
+			text.text = a + " x " + b + " = ?";
+		}
+
+		public void Answer(int answer)
+		{
+			Close(answer == rightAnswer);
+		}
+
+		public void Close()
+		{
+			Close(false);
+		}
+
+		void Close(bool passed)
+		{
+			Hide();
+			Action<bool> callback = onComplete;
+			onComplete = null;
+			if (callback != null)
+				callback(passed);
+		}
+	}
+}

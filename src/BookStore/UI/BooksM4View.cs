@@ -1,0 +1,27 @@
+using UnityEngine;
+using UnityEngine.UI;
+
+namespace BookStore.UI
+{
+	/// <summary>
+	/// The store's book list, with the user's coins above it.
+	/// </summary>
+	public class BooksM4View : MonoBehaviour
+	{
+		public Text coinsText;
+		public Transform content;
+
+		public void RefreshCoins()
+		{
+			coinsText.text = UserPreferences.instance.Coins.ToString();
+		}
+
+		/// <summary>
+		/// Adds an empty slot, where a banner stood, at the end of the list.
+		/// </summary>
+		public void CreateEmpty()
+		{
+			new GameObject("Empty").transform.SetParent(content);
+		}
+	}
+}
