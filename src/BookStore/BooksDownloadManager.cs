@@ -16,7 +16,7 @@ namespace BookStore
 	{
 		public static BooksDownloadManager instance;
 		public event Action<Book> OnBookDownloaded;
-		readonly List<Book> queue = new List<Book>();
+		public readonly List<Book> queue = new List<Book>();
 		bool downloading;
 
 		void Awake()

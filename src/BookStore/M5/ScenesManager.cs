@@ -36,8 +36,6 @@ namespace M5
 			bookStore.bonusRewardController = gameObject.AddComponent<BonusRewardController>();
 			bookStore.booksM4View = gameObject.AddComponent<BooksM4View>();
 			bookStore.booksM4View.coinsText = gameObject.AddComponent<Text>();
-			bookStore.booksM4View.content = new GameObject("Books").transform;
-			bookStore.booksM4View.content.SetParent(transform);
 			gameObject.SetActive(true);
 
 			data = new Data();

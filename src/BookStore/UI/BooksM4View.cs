@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UI;
 
@@ -9,7 +10,7 @@ namespace BookStore.UI
 	public class BooksM4View : MonoBehaviour
 	{
 		public Text coinsText;
-		public Transform content;
+		public readonly List<GameObject> slots = new List<GameObject>();
 
 		public void RefreshCoins()
 		{
@@ -21,7 +22,9 @@ namespace BookStore.UI
 		/// </summary>
 		public void CreateEmpty()
 		{
-			new GameObject("Empty").transform.SetParent(content);
+			GameObject slot = new GameObject("Empty");
+			slot.transform.SetParent(transform);
+			slots.Add(slot);
 		}
 	}
 }
