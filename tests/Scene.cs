@@ -89,6 +89,7 @@ namespace Tests
         {
             FrameLoop.Quit();
             server.Stop();
+            Directory.Delete(dataPath, true);
         }
     }
 
