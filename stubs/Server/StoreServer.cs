@@ -84,8 +84,8 @@ public class StoreServer
         this.version = version;
         Url = "http://127.0.0.1:" + port;
         listener.Prefixes.Add(Url + "/");
-        foreach (string line in File.ReadAllLines(Path.Combine(AppContext.BaseDirectory, "Resources", "inapps.csv")).Skip(1))
-            inApps[line.Split(',')[0]] = int.Parse(line.Split(',')[1]);
+        foreach (string[] fields in File.ReadAllLines(Path.Combine(AppContext.BaseDirectory, "Resources", "inapps.csv")).Skip(1).Select(l => l.Split(',')))
+            inApps[fields[0]] = int.Parse(fields[1]);
         int updated = Now() - 3600;
         AddBook("101", "The Little Dragon", null, updated);
         AddBook("102", "Bedtime Stories", null, updated);

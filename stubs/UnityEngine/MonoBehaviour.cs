@@ -150,7 +150,6 @@ namespace UnityEngine
             }
             if (!more)
             {
-                coroutine.finished = true;
                 coroutines.Remove(coroutine);
                 return;
             }
@@ -174,8 +173,6 @@ namespace UnityEngine
                     ready = endOfFrame;
                 else if (coroutine.wait is WaitForSeconds)
                     ready = !endOfFrame && Time.time >= coroutine.resumeAt;
-                else if (coroutine.wait is Coroutine other)
-                    ready = !endOfFrame && other.finished;
                 else
                     ready = !endOfFrame;
                 if (ready)
@@ -195,7 +192,6 @@ namespace UnityEngine
         internal object wait;
         internal float resumeAt;
         internal long steppedInPass;
-        internal bool finished;
 
         internal Coroutine(IEnumerator routine, string methodName)
         {

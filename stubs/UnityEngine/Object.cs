@@ -64,9 +64,6 @@ namespace UnityEngine
             transform.gameObject = this;
             components.Add(transform);
             FrameLoop.objects.Add(this);
-            foreach (Type type in componentTypes)
-                if (type != typeof(RectTransform))
-                    AddComponent(type);
         }
 
         public bool activeSelf
