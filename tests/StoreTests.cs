@@ -158,6 +158,8 @@ namespace Tests
             Assert.True(bonuses.CheckAvailable(BonusManager.BonusType.DailyBonus, true));
             Application.internetReachability = NetworkReachability.ReachableViaLocalAreaNetwork;
 
+            // A reload asked for while the award's reload is in flight is skipped.
+            Assert.True(Scene.Run(() => !bonuses.inUpdate));
             bool? first = null;
             int secondCalls = 0;
             bool second = true;
