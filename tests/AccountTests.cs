@@ -25,6 +25,11 @@ namespace Tests
             Assert.False(WindowsController.instance.updateAlert.gameObject.activeSelf);
             WindowsController.instance.ratePopup.Hide();
             Assert.True(Scene.Run(() => WindowsController.instance.updateAlert.gameObject.activeSelf));
+
+            FrameLoop.Quit();
+            new GameObject("ScenesManager").AddComponent<ScenesManager>().Url = scene.server.Url;
+            Assert.True(Scene.Run(() => WindowsController.instance.updateAlert.gameObject.activeSelf));
+            Assert.Equal(new[] { "101", "102", "201", "202" }, ScenesManager.instance.data.Books.Keys.OrderBy(k => k));
         }
 
         [Fact]

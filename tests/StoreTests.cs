@@ -193,7 +193,7 @@ namespace Tests
             Assert.True(scene.Started());
             WindowsController windows = WindowsController.instance;
             Assert.Equal("+30", windows.coinsAwardFirst.text.text);
-            Assert.Equal(UserPreferences.instance.Coins.ToString(), BookStore.BookStore.instance.booksM4View.coinsText.text);
+            Assert.True(Scene.Run(() => BookStore.BookStore.instance.booksM4View.coinsText.text == "30"));
             windows.coinsAwardFirst.Hide();
 
             BonusRewardController rewards = BookStore.BookStore.instance.bonusRewardController;

@@ -7,8 +7,9 @@ namespace BookStore.Structure
 {
 	/// <summary>
 	/// The store's data: the in-app entries (coin packs and book prices) from Resources/inapps.csv,
-	/// the books the server has sent, the purchase checks of this session, and the bonus and coin
-	/// managers that work on them.
+	/// the books the server has sent (kept in the prefs file "store-books", since later catalogue calls
+	/// fetch only the changes), the purchase checks of this session, and the bonus and coin managers
+	/// that work on them.
 	/// </summary>
 	public class Data
 	{
@@ -22,6 +23,7 @@ namespace BookStore.Structure
 		public BonusManager bonusManager;
 		public CoinsManager coinsManager;
 		readonly Dictionary<string, bool> purchased = new Dictionary<string, bool>();
+		readonly Prefs.Data booksPrefs = Prefs.Load("store-books");
 
 		/// <summary>
 		/// Needs AccountManager.instance, because both managers send their first requests here.
@@ -35,6 +37,8 @@ namespace BookStore.Structure
 				if (fields.Length == 2)
 					inApps[fields[0]] = new InApp { coins = int.Parse(fields[1]) };
 			}
+			foreach (DictionaryEntry entry in booksPrefs.GetData())
+				Books[(string)entry.Key] = new Book((Hashtable)entry.Value);
 			bonusManager = new BonusManager(this);
 			coinsManager = new CoinsManager(this);
 		}
@@ -65,7 +69,9 @@ namespace BookStore.Structure
 			{
 				Book book = new Book(ht);
 				Books[book.id] = book;
+				booksPrefs.Set(book.id, ht);
 			}
+			booksPrefs.Save();
 		}
 	}
 }

@@ -12,9 +12,15 @@ namespace BookStore.UI
 		public Text coinsText;
 		public readonly List<GameObject> slots = new List<GameObject>();
 
+		/// <summary>
+		/// Asks the server for the balance first; the stored count shows even if that fails.
+		/// </summary>
 		public void RefreshCoins()
 		{
-			coinsText.text = UserPreferences.instance.Coins.ToString();
+			M5.ScenesManager.instance.data.coinsManager.RefreshCoinsCount(success =>
+			{
+				coinsText.text = UserPreferences.instance.Coins.ToString();
+			});
 		}
 
 		/// <summary>
