@@ -228,9 +228,9 @@ namespace Tests
             using Scene scene = new Scene(dataPath: folder);
             Assert.True(Scene.Run(() => WindowsController.instance.booksAward.gameObject.activeSelf));
             Assert.True(UserPreferences.instance.UserM4Updated);
-            Assert.Equal(30, scene.User.coins);
-            Assert.Contains("book_star_garden", scene.User.purchases);
             Scene.Run(() => false, 0.3f);
+            Assert.Equal(0, scene.User.coins);
+            Assert.Empty(scene.User.purchases);
             Assert.False(WindowsController.instance.coinsAwardFirst.gameObject.activeSelf);
         }
 

@@ -257,7 +257,8 @@ public class StoreServer
     }
 
     /// <summary>
-    /// The device's anonymous user; a new one takes the previous generation's coins and books.
+    /// The device's anonymous user. The previous generation's coins and books that the client reports
+    /// come from a local file that cannot be checked, so they grant nothing.
     /// </summary>
     Hashtable MobileRegister(Hashtable p)
     {
@@ -267,10 +268,6 @@ public class StoreServer
         {
             user = NewUser();
             user.deviceId = deviceId;
-            user.coins = Number(p, "coins");
-            foreach (object bookId in p["books"] as ArrayList ?? new ArrayList())
-                foreach (Book book in books.Where(b => b.id == bookId.ToString() && b.purchasable != null))
-                    user.purchases.Add(book.purchasable);
         }
         RecordVersion(p, user);
         Hashtable result = Identity(user);
