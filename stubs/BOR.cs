@@ -38,7 +38,7 @@ public static class BOR
             case double d:
                 writer.WriteDouble(d);
                 break;
-            case sbyte or byte or short or ushort or int or uint or long:
+            case int or long:
                 writer.WriteInt64(Convert.ToInt64(value));
                 break;
             case IDictionary map:

@@ -38,7 +38,6 @@ public static class Tween
         float startTime;
         bool begun;
         Action onComplete;
-        string tags;
 
         protected Tweener(float duration, float delay)
         {
@@ -60,7 +59,6 @@ public static class Tween
 
         public Tweener Tags(string tags)
         {
-            this.tags = tags;
             return this;
         }
 

@@ -106,11 +106,6 @@ namespace UnityEngine
             (component as Behaviour)?.Refresh();
             return component;
         }
-
-        public T GetComponent<T>() where T : class
-        {
-            return components.OfType<T>().FirstOrDefault();
-        }
     }
 
     public class Component : Object

@@ -24,11 +24,6 @@ namespace UnityEngine
         {
             return new Vector3(v.x, v.y);
         }
-
-        public override string ToString()
-        {
-            return "(" + x + ", " + y + ")";
-        }
     }
 
     public struct Vector3
@@ -54,21 +49,11 @@ namespace UnityEngine
             t = Mathf.Clamp01(t);
             return new Vector3(a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t, a.z + (b.z - a.z) * t);
         }
-
-        public override string ToString()
-        {
-            return "(" + x + ", " + y + ", " + z + ")";
-        }
     }
 
     public static class Mathf
     {
         public static int Max(int a, int b)
-        {
-            return Math.Max(a, b);
-        }
-
-        public static float Max(float a, float b)
         {
             return Math.Max(a, b);
         }
