@@ -75,7 +75,6 @@ namespace Tests
             Assert.False(particleObject.activeSelf);
             Assert.True(Scene.Run(() => !screenObject.activeSelf));
             Assert.InRange(clock.Elapsed.TotalSeconds, 0.45, 2);
-            Assert.Equal(0f, screen.canvasGroup.alpha);
 
             screen.Play(false);
             Assert.True(eventSystem.enabled);

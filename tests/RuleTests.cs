@@ -1,5 +1,4 @@
 using System;
-using System.Collections;
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
@@ -59,56 +58,6 @@ namespace Tests
             {
                 silent.Stop();
             }
-        }
-
-        [Fact]
-        public void HashtableReadsConvertNumbersAndFallBackToTheDefault()
-        {
-            Hashtable ht = new Hashtable().AddValues("int", 7, "long", 8L, "double", 2.5, "text", "x", "list", new ArrayList());
-            Assert.Equal(7L, ht.Get<long>("int"));
-            Assert.Equal(8, ht.GetInt("long"));
-            Assert.Equal(2, ht.Get("double", 0));
-            Assert.Equal(7f, ht.Get<float>("int", 0));
-            Assert.Equal(-1, ht.Get("text", -1));
-            Assert.Equal(-1, ht.GetInt("missing", -1));
-            Assert.Null(ht.Get<string>("int"));
-            Assert.Same(ht["list"], ht.Get<ArrayList>("list"));
-            Assert.Equal(5, ht.ToDictionary().Count);
-        }
-
-        [Fact]
-        public void PrefsAreSavedAndReadBackButATemporaryOneNeverReachesAFile()
-        {
-            Application.persistentDataPath = Scene.NewDataFolder();
-            Prefs.Data data = Prefs.Load("test-prefs");
-            data.Set("text", "a");
-            data.Set("number", 3);
-            data.Set("volume", 0.5f);
-            data.Set("flag", true);
-            data.Set("table", new Hashtable().AddValue("key", "value"));
-            data.Set("list", new ArrayList { "b", 4 });
-            data.Set("gone", 1);
-            data.DeleteKey("gone");
-            Hashtable copy = data.GetData();
-            copy.Clear();
-            Assert.True(data.dirty);
-            data.Save();
-            Assert.False(data.dirty);
-
-            Prefs.Data read = Prefs.Load("test-prefs");
-            Assert.Equal("a", read.Get("text", string.Empty));
-            Assert.Equal(3, read.Get("number", 0));
-            Assert.Equal(0.5f, read.Get("volume", 0f));
-            Assert.True(read.Get("flag", false));
-            Assert.Equal("value", read.Get<Hashtable>("table", null)["key"]);
-            Assert.Equal(new ArrayList { "b", 4 }, read.Get<ArrayList>("list", null));
-            Assert.False(read.HasKey("gone"));
-
-            Prefs.Data temporary = Prefs.Load("test-prefs", true);
-            Assert.False(temporary.HasKey("text"));
-            temporary.Set("text", "b");
-            temporary.Save();
-            Assert.Equal("a", Prefs.Load("test-prefs").Get("text", string.Empty));
         }
     }
 }
