@@ -4,7 +4,7 @@ namespace BookStore.M5A
 {
 	/// <summary>
 	/// Asks a multiplication that a young child cannot answer, and reports whether the answer was
-	/// right; a close reports false.
+	/// right.
 	/// </summary>
 	public class ParentGateWindow : WindowBase
 	{
@@ -24,21 +24,11 @@ namespace BookStore.M5A
 
 		public void Answer(int answer)
 		{
-			Close(answer == rightAnswer);
-		}
-
-		public void Close()
-		{
-			Close(false);
-		}
-
-		void Close(bool passed)
-		{
 			Hide();
 			Action<bool> callback = onComplete;
 			onComplete = null;
 			if (callback != null)
-				callback(passed);
+				callback(answer == rightAnswer);
 		}
 	}
 }

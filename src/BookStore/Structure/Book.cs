@@ -9,13 +9,11 @@ namespace BookStore.Structure
 	public class Book
 	{
 		public string id;
-		public string title;
 		public string purchasable;
 
 		public Book(Hashtable ht)
 		{
 			id = Convert.ToString(ht["id"]);
-			title = ht.Get("title", string.Empty);
 			purchasable = ht.Get("purchasable", string.Empty);
 		}
 
