@@ -127,29 +127,24 @@ public static class Tween
     }
 
     /// <summary>
-    /// Moves localPosition, or with Anchored a RectTransform's anchoredPosition, from where it
-    /// stands when the delay ends.
+    /// Moves a RectTransform's anchoredPosition from where it stands when the delay ends. The
+    /// scripts ask only for such anchored moves, so Anchored changes nothing here.
     /// </summary>
     public class MoveTween : Tweener
     {
-        readonly Transform transform;
-        bool anchored;
+        readonly RectTransform transform;
         Vector3 from;
         Vector3 to;
 
         internal MoveTween(Transform transform, float duration, float delay) : base(duration, delay)
         {
-            this.transform = transform;
+            this.transform = (RectTransform)transform;
             target = transform;
         }
 
         public MoveTween Anchored
         {
-            get
-            {
-                anchored = true;
-                return this;
-            }
+            get { return this; }
         }
 
         public MoveTween To(Vector3 to)
@@ -158,23 +153,14 @@ public static class Tween
             return this;
         }
 
-        RectTransform AnchoredTransform
-        {
-            get { return anchored ? transform as RectTransform : null; }
-        }
-
         protected override void Begin()
         {
-            from = AnchoredTransform != null ? (Vector3)AnchoredTransform.anchoredPosition : transform.localPosition;
+            from = transform.anchoredPosition;
         }
 
         protected override void Apply(float progress)
         {
-            Vector3 position = Vector3.Lerp(from, to, progress);
-            if (AnchoredTransform != null)
-                AnchoredTransform.anchoredPosition = position;
-            else
-                transform.localPosition = position;
+            transform.anchoredPosition = Vector3.Lerp(from, to, progress);
         }
     }
 

@@ -123,12 +123,9 @@ namespace UnityEngine
         internal readonly List<Transform> children = new List<Transform>();
         Transform parentTransform;
 
-        public Vector3 localPosition { get; set; }
-
         public Transform parent
         {
             get { return parentTransform; }
-            set { SetParent(value); }
         }
 
         public void SetParent(Transform newParent)
