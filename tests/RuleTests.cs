@@ -23,6 +23,9 @@ namespace Tests
             Application.internetReachability = NetworkReachability.NotReachable;
             Scene.Run(() => false, 1.2f);
             Assert.Empty(scene.server.users);
+            bool? initialized = null;
+            AccountManager.instance.Initialize(r => initialized = r);
+            Assert.False(initialized);
 
             Reply reply = new Reply();
             AccountManager.instance.GetBookLink("101", reply.Handler);

@@ -147,7 +147,15 @@ namespace Tests
         [Fact]
         public void BonusesAreAvailableOnceRecurringOrNotOfflineAndAreClaimedOnce()
         {
-            using Scene scene = new Scene();
+            string folder = Scene.NewDataFolder();
+            Application.persistentDataPath = folder;
+            Prefs.Data saved = Prefs.Load("user-prefs");
+            saved.Set("win_to_show", new ArrayList { "rateonstore" });
+            saved.Save();
+
+            using Scene scene = new Scene(dataPath: folder);
+            Assert.Equal(0, Data.bonusManager.GetBonusRewardToShow(out BonusManager.BonusType queued));
+            Assert.Equal(BonusManager.BonusType.Rate, queued);
             Assert.True(scene.Started());
             BonusManager bonuses = Data.bonusManager;
             Assert.True(bonuses.BonusUsed(BonusManager.BonusType.FirstTime));
@@ -173,6 +181,14 @@ namespace Tests
             Assert.InRange(UserPreferences.instance.LastDailyBonusReceive, UserPreferences.instance.UnixTimeNow() - 60, UserPreferences.instance.UnixTimeNow());
             Assert.True(Scene.Run(() => !bonuses.CheckAvailable(BonusManager.BonusType.DailyBonus)));
             Assert.Equal(5, bonuses.GetCoins(BonusManager.BonusType.DailyBonus));
+
+            // Claimed on another device: the server refuses it.
+            scene.User.bonuses["register"] = 1;
+            bool? refused = null;
+            bonuses.UseBonus(BonusManager.BonusType.Register, r => refused = r);
+            Assert.True(Scene.Run(() => refused != null));
+            Assert.False(refused);
+            Assert.False(bonuses.BonusUsed(BonusManager.BonusType.Register));
 
             bonuses.SetWindowToShow(BonusManager.BonusType.Rate);
             bonuses.SetWindowToShow(BonusManager.BonusType.Register);
@@ -212,6 +228,14 @@ namespace Tests
             Assert.Equal("+7", windows.coinsAward.text.text);
             Assert.Null(rewards.GetNextRewardToShow());
             Assert.True(UserPreferences.instance.prefs.HasKey("video_used"));
+
+            // A used reward queued again is dropped, and the one below it is shown.
+            windows.coinsAward.Hide();
+            rewards.SetRewardToShow("register", 20);
+            ADManager.instance.pendingReward = new ADReward { BonusID = "video", Coins = 7 };
+            rewards.CheckBonuses();
+            Assert.Equal("+20", windows.coinsAward.text.text);
+            Assert.Null(rewards.GetNextRewardToShow());
         }
 
         [Fact]

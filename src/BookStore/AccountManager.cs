@@ -390,7 +390,7 @@ namespace BookStore
 
         /// <summary>
         /// Polls once a second until the network returns, then runs the full Initialize. Any
-        /// onComplete passed to Mobile_Register is not called on this path.
+        /// onComplete passed to Mobile_Register has already run, when the device went offline.
         /// </summary>
         IEnumerator DelayedInit()
         {
@@ -403,13 +403,15 @@ namespace BookStore
 
         /// <summary>
         /// Registers this device anonymously and obtains a user key. onComplete runs on success, on
-        /// a server error and on a failed request, but not when offline at the start.
+        /// a server error, on a failed request and at once when offline, with no key yet.
         /// </summary>
         public void Mobile_Register(System.Action onComplete = null)
         {
             if (!Misc.InternetAvailable())
             {
                 StartCoroutine(DelayedInit());
+                if (onComplete != null)
+                    onComplete();
                 return;
             }
 

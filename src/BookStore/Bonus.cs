@@ -134,9 +134,10 @@ namespace BookStore
                         }
                     }
                 }
+                // A reply that carries an error in place of a result is a refused claim.
                 if (onComplete != null)
                 {
-                    onComplete(true);
+                    onComplete((objectData as Hashtable)?.ContainsKey("result") == true);
                 }
             }, (error) =>
             {

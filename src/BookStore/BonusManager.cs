@@ -173,8 +173,7 @@ namespace BookStore
 			
 
 		/// <summary>
-		/// Shows the oldest queued window first. The dictionary lookup throws if that key is not a
-		/// loaded bonus.
+		/// Shows the oldest queued window first. A key that is not a loaded bonus gives 0 coins.
 		/// </summary>
 		public int GetBonusRewardToShow(out BonusType type)
 		{
@@ -182,7 +181,7 @@ namespace BookStore
 			if (arr.Count > 0) {
 				string bonusID = arr[0] as string;
 				type = GetBonusTypesByKey(bonusID);
-				return dictBonus[bonusID].Coins;
+				return GetCoins(bonusID);
 			}
 			else
 			{

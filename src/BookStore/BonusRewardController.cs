@@ -162,9 +162,12 @@ namespace BookStore
 			}
 			int coins = rts.coins;
 			string bonusId = rts.bonusId;
-			// Daily rewards recur, so only other bonuses are blocked by the "_used" marker.
+			// Daily rewards recur, so only other bonuses are blocked by the "_used" marker; a used
+			// reward queued again is dropped and the next one is tried.
 			if (bonusId != bookstore.data.bonusManager.GetKey (BonusManager.BonusType.DailyBonus)) {
 				if (UserPreferences.instance.prefs.HasKey (bonusId + "_used")) {
+					RewardShowed (bonusId);
+					TryShowReward ();
 					return;
 				}
 			}
