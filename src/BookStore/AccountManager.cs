@@ -293,7 +293,11 @@ namespace BookStore
                     if (onComplete != null)
                         onComplete(JSON.JsonEncode(result), true);
                 }
-            }, null));
+            }, error =>
+            {
+                if (onComplete != null)
+                    onComplete(error, false);
+            }));
         }
 
         #region SyncEvents
@@ -1019,8 +1023,8 @@ namespace BookStore
                 }
                 else
                 {
-                    // A reply without a result still reports success, with 0 coins.
-                    onComplete?.Invoke(0, true, string.Empty);
+                    // A reply without a result reports failure, with 0 coins.
+                    onComplete?.Invoke(0, false, string.Empty);
                 }
             },
                 (error) =>

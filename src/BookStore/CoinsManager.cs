@@ -30,8 +30,7 @@ namespace BookStore
 
 		public void RefreshCoinsCount (Action<bool> onComplete)
 		{
-			// A reply without "result" still reports true and leaves the stored coin count
-			// unchanged.
+			// A reply without "result" reports false and leaves the stored coin count unchanged.
 			AccountManager.instance.SendDataRequestToServer (new string[]{ "user/info" }, null, true, (obj) => {
 				Hashtable ht = obj as Hashtable;
 				if (ht != null && ht.ContainsKey ("result")) {
@@ -46,7 +45,7 @@ namespace BookStore
 					}
 				} else {
 					if(onComplete != null){
-						onComplete(true);
+						onComplete(false);
 					}
 				}
 

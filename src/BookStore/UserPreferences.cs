@@ -408,6 +408,7 @@ namespace BookStore
             {
                 if (unsafeEvents[i] == eventName) return;
             }
+            Save();
         }
 
         // Возвращает уникальный код устройства
