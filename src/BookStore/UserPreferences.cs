@@ -418,11 +418,11 @@ namespace BookStore
             // On Android, android_id replaces Unity's identifier.
             if (Application.platform == RuntimePlatform.Android)
             {
-                AndroidJavaClass unityPlayer = new AndroidJavaClass("com.unity3d.player.UnityPlayer");
-                AndroidJavaObject currentActivity = unityPlayer.GetStatic<AndroidJavaObject>("currentActivity");
-                AndroidJavaObject contentResolver = currentActivity.Call<AndroidJavaObject>("getContentResolver");
+                using AndroidJavaClass unityPlayer = new AndroidJavaClass("com.unity3d.player.UnityPlayer");
+                using AndroidJavaObject currentActivity = unityPlayer.GetStatic<AndroidJavaObject>("currentActivity");
+                using AndroidJavaObject contentResolver = currentActivity.Call<AndroidJavaObject>("getContentResolver");
 
-                AndroidJavaClass secure = new AndroidJavaClass("android.provider.Settings$Secure");
+                using AndroidJavaClass secure = new AndroidJavaClass("android.provider.Settings$Secure");
                 deviceId = secure.CallStatic<string>("getString", contentResolver, "android_id");
             }
 

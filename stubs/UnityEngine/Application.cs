@@ -68,8 +68,9 @@ namespace UnityEngine
     /// <summary>
     /// Answers the calls that read the device id: every object handed on stands for the Java
     /// object of that name, and the secure settings answer SystemInfo.deviceUniqueIdentifier.
+    /// It holds no native reference, so Dispose has nothing to release.
     /// </summary>
-    public class AndroidJavaObject
+    public class AndroidJavaObject : IDisposable
     {
         protected readonly string className;
 
@@ -91,6 +92,10 @@ namespace UnityEngine
         public T CallStatic<T>(string methodName, params object[] args)
         {
             return (T)(object)SystemInfo.deviceUniqueIdentifier;
+        }
+
+        public void Dispose()
+        {
         }
     }
 
