@@ -22,21 +22,21 @@ public class Dragon : MonoBehaviour
     {
         if (this.playOnEnable)
         {
-            StartCoroutine("nukeMethod");
+            StartCoroutine("Animate");
         }
     }
 
     void OnDisable()
     {
 
-        StopCoroutine("nukeMethod");
+        StopCoroutine("Animate");
     }
 
     /// <summary>
     /// Ping-pong over 4 sprites plays 0,1,2,3,3,2,1,0,0,1,… because the end frame is shown again on
     /// each turn. An empty array throws on the first frame.
     /// </summary>
-    public IEnumerator nukeMethod()
+    public IEnumerator Animate()
     {
         bool forward = true;
 

@@ -170,7 +170,7 @@ namespace BookStore
             // SendDataRequest assigns ids as id+1 through id+5 in the order of the method array,
             // so the value is captured here to map each reply back to its method. This holds only
             // if no other request takes an id between this capture and the batch being built.
-            var booksIdStumpForDebug = id;
+            var idBeforeBatch = id;
 
             // Only "book/all" takes parameters. The nulls keep the parameter array aligned with
             // the method array.
@@ -196,24 +196,24 @@ namespace BookStore
 
                         // Offset 1 is "book/all" and offset 4 is "book/free_books". Both return
                         // book lists and are merged into the same local data.
-                        if (dataId == 1 + booksIdStumpForDebug || dataId == 4 + booksIdStumpForDebug)
+                        if (dataId == 1 + idBeforeBatch || dataId == 4 + idBeforeBatch)
                         {
                             ArrayList resultsBookList = data["result"] as ArrayList;
                             ScenesManager.instance.data.UpdateBooksData(resultsBookList);
                         }
-                        else if (dataId == 2 + booksIdStumpForDebug)
+                        else if (dataId == 2 + idBeforeBatch)
                         {
-                            int svt = data.GetInt("result");
+                            int serverTime = data.GetInt("result");
                             // Stored as the timestamp for the next "book/all" call, so later calls
                             // fetch only changes after this point.
-                            userPreferences.ServerSyncTime = svt;
+                            userPreferences.ServerSyncTime = serverTime;
                         }
-                        else if (dataId == 3 + booksIdStumpForDebug)
+                        else if (dataId == 3 + idBeforeBatch)
                         {
                             // Subscription results are requested but not used here.
                             continue;
                         }
-                        else if (dataId == 5 + booksIdStumpForDebug)
+                        else if (dataId == 5 + idBeforeBatch)
                         {
                             Hashtable versions = data["result"] as Hashtable;
                             // The reply is keyed by "ios" or "android". A missing key counts as
@@ -421,41 +421,41 @@ namespace BookStore
 
             UserDataM4.LoadCoinsBooks();
 
-            var grossHash = new Hashtable();
-            grossHash.Add("store", storeName);
-            grossHash.Add("platform", platform);
-            grossHash.Add("deviceid", userPreferences.GetDeviceID());
-            grossHash.Add("version", AppVersions.CurrentAppVersion.ToString());
+            var parameters = new Hashtable();
+            parameters.Add("store", storeName);
+            parameters.Add("platform", platform);
+            parameters.Add("deviceid", userPreferences.GetDeviceID());
+            parameters.Add("version", AppVersions.CurrentAppVersion.ToString());
 
             // Only the unspent balance is reported, floored at 0. For example, 50 coins with 60
             // spent sends 0.
             if (UserDataM4.UserCoins > 0)
             {
-                grossHash.Add("coins", Mathf.Max(0, UserDataM4.UserCoins - UserDataM4.SpentCoins));
+                parameters.Add("coins", Mathf.Max(0, UserDataM4.UserCoins - UserDataM4.SpentCoins));
             }
 
             if (UserDataM4.listBooksWithNewID.Count > 0)
             {
                 UserDataM4.listBooksWithNewID.ToArray();
-                ArrayList netUnreadArrayList = new ArrayList();
+                ArrayList bookIds = new ArrayList();
                 foreach (string bookId in UserDataM4.listBooksWithNewID)
                 {
-                    netUnreadArrayList.Add(bookId);
+                    bookIds.Add(bookId);
                 }
 
                 // When any book id is listed, two fixed ids are appended and UserM4Updated is
                 // raised.
-                if (netUnreadArrayList.Count > 0)
+                if (bookIds.Count > 0)
                 {
                     UserPreferences.instance.UserM4Updated = true;
-                    netUnreadArrayList.Add("659");
-                    netUnreadArrayList.Add("661");
+                    bookIds.Add("659");
+                    bookIds.Add("661");
                 }
 
-                grossHash.Add("books", netUnreadArrayList);
+                parameters.Add("books", bookIds);
             }
 
-            StartCoroutine(SendDataRequest(new string[] { "user/mobile_register" }, new Hashtable[] { grossHash }, false,
+            StartCoroutine(SendDataRequest(new string[] { "user/mobile_register" }, new Hashtable[] { parameters }, false,
             objectData =>
             {
                 Hashtable data = objectData as Hashtable;
@@ -1041,11 +1041,11 @@ namespace BookStore
 
         void CreateRate()
         {
-            var grossHash = new Hashtable();
-            grossHash.Add("platform", platform);
-            grossHash.Add("store", storeName);
-            grossHash.Add("deviceid", userPreferences.GetDeviceID());
-            StartCoroutine(SendDataRequest(new string[] { "rateus/create" }, new Hashtable[] { grossHash }, false,
+            var parameters = new Hashtable();
+            parameters.Add("platform", platform);
+            parameters.Add("store", storeName);
+            parameters.Add("deviceid", userPreferences.GetDeviceID());
+            StartCoroutine(SendDataRequest(new string[] { "rateus/create" }, new Hashtable[] { parameters }, false,
                 objectData =>
                 {
                     NDebug.Log(JSON.JsonEncode(objectData));
@@ -1057,11 +1057,11 @@ namespace BookStore
 
         void GetRateHistory(System.Action<ArrayList> onComplete = null)
         {
-            var grossHash = new Hashtable();
-            grossHash.Add("platform", platform);
-            grossHash.Add("store", storeName);
-            grossHash.Add("deviceid", userPreferences.GetDeviceID());
-            StartCoroutine(SendDataRequest(new string[] { "rateus/history" }, new Hashtable[] { grossHash }, false,
+            var parameters = new Hashtable();
+            parameters.Add("platform", platform);
+            parameters.Add("store", storeName);
+            parameters.Add("deviceid", userPreferences.GetDeviceID());
+            StartCoroutine(SendDataRequest(new string[] { "rateus/history" }, new Hashtable[] { parameters }, false,
                 objectData =>
                 {
                     if (objectData != null)

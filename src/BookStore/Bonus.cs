@@ -121,8 +121,8 @@ namespace BookStore
                 // entry.
                 if (Key == "dailybonus")
                 {
-                    Hashtable InHashtable = objectData as Hashtable;
-                    Hashtable result = InHashtable["result"] as Hashtable;
+                    Hashtable reply = objectData as Hashtable;
+                    Hashtable result = reply["result"] as Hashtable;
                     if (result != null)
                     {
                         foreach (KeyValuePair<string, object> item in result.ToDictionary())

@@ -15,7 +15,7 @@ namespace BookStore
         Structure.Data data;
         public Action<bool> checkUrlAction;
         public bool inUpdate;
-        bool _isUsingBonus = false;
+        bool _isLoadingBonuses = false;
 		Dictionary<string, Bonus> dictBonus = new Dictionary<string, Bonus>();
 
         public BonusManager(Structure.Data data)
@@ -45,11 +45,11 @@ namespace BookStore
                 return;
             }
 
-            if (_isUsingBonus)
+            if (_isLoadingBonuses)
             {
                 return;
             }
-            _isUsingBonus = true;
+            _isLoadingBonuses = true;
 
 
             Hashtable ht = new Hashtable();
@@ -59,9 +59,9 @@ namespace BookStore
 
             AccountManager.instance.SendDataRequestToServer(new string[] { "bonuses/all" }, new Hashtable[] { ht }, true, (objectData) =>
             {
-                Hashtable InHashtable = objectData as Hashtable;
+                Hashtable reply = objectData as Hashtable;
 
-                Hashtable result = InHashtable["result"] as Hashtable;
+                Hashtable result = reply["result"] as Hashtable;
                 if (result != null)
                 {
                     Hashtable availableBonusesHt = result["available_bonuses"] as Hashtable;
@@ -126,14 +126,14 @@ namespace BookStore
                 // Reports true when any bonus is known, even if this reply added none.
                 bool ret = dictBonus.Count > 0;
                 inUpdate = false;
-                _isUsingBonus = false;
+                _isLoadingBonuses = false;
                 if (onComplete != null)
                 {
                     onComplete(ret);
                 }
             }, (error) =>
             {
-                _isUsingBonus = false;
+                _isLoadingBonuses = false;
                 inUpdate = false;
                 if (onComplete != null)
                 {
@@ -145,7 +145,7 @@ namespace BookStore
 		/// <summary>
 		/// Any unknown key maps to DailyBonus.
 		/// </summary>
-		BonusType GetBonusTypesByKey(string key)
+		BonusType GetBonusTypeByKey(string key)
 		{
 			if (key == "register") {
 				return BonusType.Register;
@@ -180,7 +180,7 @@ namespace BookStore
 			var arr = UserPreferences.instance.prefs.Get<ArrayList>("win_to_show", new ArrayList());
 			if (arr.Count > 0) {
 				string bonusID = arr[0] as string;
-				type = GetBonusTypesByKey(bonusID);
+				type = GetBonusTypeByKey(bonusID);
 				return GetCoins(bonusID);
 			}
 			else

@@ -52,17 +52,17 @@ namespace BookStore
 			ArrayList arr = UserPreferences.instance.prefs.Get (PREFS_KEY, new ArrayList ());
 
 			foreach (Hashtable item in arr) {
-				RewardToShow rts = new RewardToShow (item);
-				if (rts.bonusId == bonusID) {
+				RewardToShow queued = new RewardToShow (item);
+				if (queued.bonusId == bonusID) {
 					return;
 				}
 			}
 
-			RewardToShow item1 = new RewardToShow ();
-			item1.coins = coins;
-			item1.bonusId = bonusID;
+			RewardToShow reward = new RewardToShow ();
+			reward.coins = coins;
+			reward.bonusId = bonusID;
 
-			arr.Add (item1.GetHashtable());
+			arr.Add (reward.GetHashtable());
 			UserPreferences.instance.prefs.Set (PREFS_KEY, arr);
 			UserPreferences.instance.prefs.Save();
 		}
@@ -89,8 +89,8 @@ namespace BookStore
 			ArrayList arr = UserPreferences.instance.prefs.Get (PREFS_KEY, new ArrayList ());
 			for (int i = arr.Count - 1; i >= 0; i--) {
 				Hashtable item = arr[i] as Hashtable;
-				RewardToShow rts = new RewardToShow (item);
-				if (rts.bonusId == bonusId) {
+				RewardToShow queued = new RewardToShow (item);
+				if (queued.bonusId == bonusId) {
 					arr.RemoveAt (i);
 				}
 			}
@@ -156,12 +156,12 @@ namespace BookStore
 		public void TryShowReward()
 		{
 			BonusManager bonusManager = bookstore.data.bonusManager;
-			RewardToShow rts = GetNextRewardToShow ();
-			if (rts == null) {
+			RewardToShow reward = GetNextRewardToShow ();
+			if (reward == null) {
 				return;
 			}
-			int coins = rts.coins;
-			string bonusId = rts.bonusId;
+			int coins = reward.coins;
+			string bonusId = reward.bonusId;
 			// Daily rewards recur, so only other bonuses are blocked by the "_used" marker; a used
 			// reward queued again is dropped and the next one is tried.
 			if (bonusId != bookstore.data.bonusManager.GetKey (BonusManager.BonusType.DailyBonus)) {

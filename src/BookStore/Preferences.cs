@@ -175,13 +175,13 @@ namespace BookStore
 			}
 		}
 
-		void OnDownloadBook(Book d)
+		void OnDownloadBook(Book book)
 		{
 			if (BookStore.instance != null)
 				return;
 
 			// The badge stops counting at 99.
-			if ( d != null && BadgeCount < 99)
+			if ( book != null && BadgeCount < 99)
 				BadgeCount++;
 		}
 	}

@@ -380,9 +380,9 @@ namespace BookStore
         }
 
         // отправляет событие
-        public void SendEvent(string evenName, Hashtable eventParams = null)
+        public void SendEvent(string eventName, Hashtable eventParams = null)
         {
-            SetEvent(evenName, null, null, null, eventParams);
+            SetEvent(eventName, null, null, null, eventParams);
         }
 
         // Отправлет информацию об определенном событии
