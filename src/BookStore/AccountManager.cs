@@ -436,7 +436,6 @@ namespace BookStore
 
             if (UserDataM4.listBooksWithNewID.Count > 0)
             {
-                UserDataM4.listBooksWithNewID.ToArray();
                 ArrayList bookIds = new ArrayList();
                 foreach (string bookId in UserDataM4.listBooksWithNewID)
                 {
@@ -465,9 +464,7 @@ namespace BookStore
                 {
                     if (onComplete != null)
                         onComplete();
-                    {
-                        return;
-                    }
+                    return;
                 }
 
                 Hashtable result = data["result"] as Hashtable;
@@ -1000,7 +997,6 @@ namespace BookStore
                         ArrayList a = o as ArrayList;
                         // Single-element arrays contribute nothing beyond the field name.
                         if (a.Count > 1)
-
                             errorText = errorText + string.Format((a[0] as string).Replace("%s", "{0}"), a[1]);
                     }
                 }

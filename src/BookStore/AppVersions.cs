@@ -163,11 +163,9 @@ namespace BookStore {
 			bool versionThisOrGreater = AccountManager.instance.appVersions.CheckVersionThisOrGreater ();
 			// Nothing is recorded without a user key, so the first event waits until one exists.
 			if (!UserPreferences.instance.prefs.HasKey (key) && !string.IsNullOrEmpty(UserPreferences.instance.userKey)) {
-				int curVers = CurrentAppVersion;
-				int minVers = AccountManager.instance.appVersions.GetMinVersion ();
 				Hashtable data = new Hashtable ();
-				data.AddValue ("CurrentAppVersion", curVers);
-				data.AddValue ("MinVersion", minVers);
+				data.AddValue ("CurrentAppVersion", CurrentAppVersion);
+				data.AddValue ("MinVersion", AccountManager.instance.appVersions.GetMinVersion ());
 				if (versionThisOrGreater) {
 					UserPreferences.instance.SetEvent ("user_isNew",additionalData:data);
 				} else {
@@ -182,11 +180,9 @@ namespace BookStore {
 				// The default of true only matters if the key vanished between the HasKey check
 				// and this read.
 				if (UserPreferences.instance.prefs.Get<bool> (key, true) != versionThisOrGreater) {
-					int curVers = CurrentAppVersion;
-					int minVers = AccountManager.instance.appVersions.GetMinVersion ();
 					Hashtable data = new Hashtable ();
-					data.AddValue ("CurrentAppVersion", curVers);
-					data.AddValue ("MinVersion", minVers);
+					data.AddValue ("CurrentAppVersion", CurrentAppVersion);
+					data.AddValue ("MinVersion", AccountManager.instance.appVersions.GetMinVersion ());
 					if (versionThisOrGreater) {
 						UserPreferences.instance.SetEvent ("user_change_to_isNew",additionalData:data);
 					} else {

@@ -29,11 +29,6 @@ namespace BookStore
 				return dictBonus.Count == 0;
 			}
 		}
-        ~BonusManager()
-        {
-
-        }
-
 
 		/// <summary>
 		/// Ignored while a request is in flight; the skipped caller's onComplete never runs.
@@ -254,8 +249,7 @@ namespace BookStore
 		/// claim failed.
 		/// </summary>
 		public void UseBonus(BonusType type, Action<bool> onComplete){
-			string bonusId = GetKey(type);
-			UseBonus (bonusId, res=>{
+			UseBonus (GetKey(type), res=>{
 				if (onComplete != null) {
 					onComplete(res);
 				}
@@ -296,8 +290,7 @@ namespace BookStore
 
 		public int GetCoins(BonusType type)
         {
-            string id = GetKey(type);
-            return GetCoins(id);
+            return GetCoins(GetKey(type));
         }
 		public int GetCoins(string bonusID)
 		{
@@ -316,8 +309,7 @@ namespace BookStore
 		}
 		public bool BonusUsed(BonusType type)
 		{
-			string id = GetKey (type);
-			return BonusUsed (id);
+			return BonusUsed (GetKey (type));
 		}
 
 	}

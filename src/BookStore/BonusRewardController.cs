@@ -77,8 +77,7 @@ namespace BookStore
 			if (arr.Count == 0) {
 				return null;
 			}
-			RewardToShow item = new RewardToShow(arr[arr.Count-1] as Hashtable);
-			return item;
+			return new RewardToShow(arr[arr.Count-1] as Hashtable);
 		}
 		/// <summary>
 		/// Removes every entry with this id. Non-daily ids also get an "_used" marker that stops
@@ -88,8 +87,7 @@ namespace BookStore
 		{
 			ArrayList arr = UserPreferences.instance.prefs.Get (PREFS_KEY, new ArrayList ());
 			for (int i = arr.Count - 1; i >= 0; i--) {
-				Hashtable item = arr[i] as Hashtable;
-				RewardToShow queued = new RewardToShow (item);
+				RewardToShow queued = new RewardToShow (arr[i] as Hashtable);
 				if (queued.bonusId == bonusId) {
 					arr.RemoveAt (i);
 				}
@@ -115,7 +113,7 @@ namespace BookStore
             // The first-run bonus is claimed, and the rest of the checks wait for the next call.
             if (!UserPreferences.instance.UserM4Updated && bonusManager.CheckAvailable(BonusManager.BonusType.FirstTime))
             {
-            	bookstore.data.bonusManager.UseBonus(BonusManager.BonusType.FirstTime, (val) =>
+            	bonusManager.UseBonus(BonusManager.BonusType.FirstTime, (val) =>
 				{
 					if (val)
 					{
@@ -164,7 +162,7 @@ namespace BookStore
 			string bonusId = reward.bonusId;
 			// Daily rewards recur, so only other bonuses are blocked by the "_used" marker; a used
 			// reward queued again is dropped and the next one is tried.
-			if (bonusId != bookstore.data.bonusManager.GetKey (BonusManager.BonusType.DailyBonus)) {
+			if (bonusId != bonusManager.GetKey (BonusManager.BonusType.DailyBonus)) {
 				if (UserPreferences.instance.prefs.HasKey (bonusId + "_used")) {
 					RewardShowed (bonusId);
 					TryShowReward ();

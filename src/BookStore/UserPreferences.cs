@@ -397,7 +397,6 @@ namespace BookStore
             if (!String.IsNullOrEmpty(bookKey)) ht.Add("book", bookKey);
             if (!String.IsNullOrEmpty(collectionKey)) ht.Add("collection", collectionKey);
             if (!String.IsNullOrEmpty(purchasableKey)) ht.Add("purchasable", purchasableKey);
-            Dictionary<string, object> jsonToSend = ht.ToDictionary();
             if (additionalData != null) ht.Add("params", additionalData);
 
             // A fresh GUID key keeps events with equal name and timestamp from overwriting each
