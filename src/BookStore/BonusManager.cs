@@ -66,12 +66,12 @@ namespace BookStore
                         // dictionary are never refreshed by later calls.
                         foreach (KeyValuePair<string, object> item in availableBonusesHt.ToDictionary())
                         {
-                            ArrayList arrayval = (ArrayList)item.Value;
-                            foreach (Hashtable ht1 in arrayval)
+                            ArrayList entries = (ArrayList)item.Value;
+                            foreach (Hashtable bonusData in entries)
                             {
                                 if (!dictBonus.ContainsKey(item.Key))
                                 {
-                                    dictBonus.Add(item.Key, new Bonus(item.Key, ht1, data));
+                                    dictBonus.Add(item.Key, new Bonus(item.Key, bonusData, data));
                                 }
                             }
 
